@@ -25,7 +25,7 @@ namespace SesGuclendirici
             Theme.Text2(g, Text, sel ? Theme.Bold : Theme.Body, new Rectangle(14, 0, W - 48, H),
                        sel ? Theme.Text : Theme.Sub, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
             if (sel)
-                Theme.Glyph(g, Theme.GlyphKind.Check, new RectangleF(W - 28, H / 2f - 7, 14, 14), Theme.Accent, 2f);
+                Theme.Glyph(g, Theme.G.Check, new RectangleF(W - 28, H / 2f - 7, 14, 14), Theme.Accent, 2f);
         }
     }
 }

@@ -7,7 +7,7 @@ namespace SesGuclendirici
     /// <summary>Solda gezinti satırı.</summary>
     sealed class NavItem : SkinControl
     {
-        public Theme.GlyphKind Glyph;
+        public Theme.G Glyph;
         private bool sel;
         /// <summary>
         /// The setter repaints so the highlight follows the selection at once.

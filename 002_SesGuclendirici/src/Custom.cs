@@ -5,6 +5,7 @@ using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
+using L = SesGuclendirici.Localizer;
 
 namespace SesGuclendirici {
     // ---- Cam panel ----
@@ -239,7 +240,7 @@ namespace SesGuclendirici {
             float x0 = tr.X + tr.Width * Math.Min(zero, frac);
             float x1 = tr.X + tr.Width * Math.Max(zero, frac);
             if (x1 - x0 > 0.5f)
-                using (var b = new LinearGradientBrush(new RectangleF(tr.X, tr.Y, tr.Width, tr.Height), Theme.Accent, Theme.Accent2, 0))
+                using (var b = new LinearGradientBrush(new RectangleF(tr.X, tr.Y, tr.Width, tr.Height), Theme.Accent, Theme.Accent2, 0f))
                 using (var p = Theme.Round(new RectangleF(x0, tr.Y, x1 - x0, tr.Height), 3))
                     g.FillPath(b, p);
             // tr.Y + 3 is the vertical centre of the 6-high track.

@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
+using K = SesGuclendirici.AppConstants;
+using L = SesGuclendirici.Localizer;
 
 namespace SesGuclendirici
 {

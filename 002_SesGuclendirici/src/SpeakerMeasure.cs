@@ -5,6 +5,8 @@ using System.Media;
 using System.Runtime.InteropServices;
 using System.IO;
 using System.Threading;
+using K = SesGuclendirici.AppConstants;
+using L = SesGuclendirici.Localizer;
 
 namespace SesGuclendirici
 {
