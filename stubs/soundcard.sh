@@ -17,7 +17,7 @@ fi
 
 if ! pactl info >/dev/null 2>&1; then
     # As root pulseaudio only warns (user mode, not --system); HOME is where it keeps its cookie.
-    HOME="${HOME:-/root}" pulseaudio --daemonize=no --exit-idle-time=-1 -n --use-pid-file=no --disallow-exit \
+    HOME="${HOME:-/root}" pulseaudio --daemonize=no --exit-idle-time=-1 -n --use-pid-file=no --disallow-exit --disable-shm=yes \
         --load="module-null-sink sink_name=speakers rate=48000 sink_properties=device.description=speakers" \
         --load="module-native-protocol-unix auth-anonymous=1" \
         --load=module-always-sink \
