@@ -183,7 +183,7 @@ namespace SesGuclendirici.Tests
             Click(FindButton(f, Localizer.T("keys.defaults")));
             Assert.Equal(ctrlAlt | (int)Keys.Up, Prefs.GetHotkey(HotkeyAction.LevelUp));
             Assert.Equal(ctrlAlt | (int)Keys.P, Prefs.GetHotkey(HotkeyAction.NextPreset));
-            Assert.Equal(Prefs.ComboText(ctrlAlt | (int)Keys.P), hk[3].Combo == 0 ? "" : Prefs.ComboText(hk[3].Combo));
+            Assert.Equal(ctrlAlt | (int)Keys.P, hk[3].Combo);
         }
     }
 }
