@@ -37,13 +37,14 @@ namespace SesGuclendirici
             // Margins leave 40 px on the left for the dB labels, 12 px on the right, and 34 px
             // below for the Hz labels, which are drawn 6 px under the plot.
             var r = new RectangleF(40, 8, W - 52, H - 34);
+            using (var zero = new Pen(Theme.Line))
             using (var grid = new Pen(Theme.Line, 1) { DashStyle = DashStyle.Dot })
             {
                 foreach (int db in new[] { -12, -6, 0, 6, 12 })
                 {
                     float y = FY(db, r);
                     // Only the 0 dB line is solid; the other levels are dotted.
-                    g.DrawLine(db == 0 ? new Pen(Theme.Line) : grid, r.X, y, r.Right, y);
+                    g.DrawLine(db == 0 ? zero : grid, r.X, y, r.Right, y);
                     // Positive levels get an explicit "+"; negative ones already carry their sign.
                     Theme.Text2(g, (db > 0 ? "+" : "") + db, Theme.Small, new Rectangle(0, (int)y - 8, 34, 16), Theme.Sub, TextFormatFlags.Right);
                 }

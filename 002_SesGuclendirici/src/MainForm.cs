@@ -562,6 +562,8 @@ namespace SesGuclendirici
                 it.ForeColor = Theme.Text;
                 m.Items.Add(it);
             }
+            // Once closed, the menu is released after the click has been handled.
+            m.Closed += (s, e) => m.BeginInvoke(new Action(m.Dispose));
             // The menu opens directly below the language button.
             m.Show(bLang, new Point(0, bLang.Height));
         }
