@@ -39,8 +39,9 @@ namespace SesGuclendirici {
 
         /// <summary>Geçerli değerler: ön ayarın o seviyedeki hali ya da özel (6) için kaydedilenler.</summary>
         public static Params Current(int profile) {
-            double[] c = GetPreset(profile) == 6 ? Nums(Get(P(profile), "Custom"), 11) : null;
-            return c != null ? new Params(c) : Presets.Get(GetPreset(profile), GetLevel(profile));
+            int preset = GetPreset(profile);
+            double[] c = preset == 6 ? Nums(Get(P(profile), "Custom"), 11) : null;
+            return c != null ? new Params(c) : Presets.Get(preset, GetLevel(profile));
         }
 
         /// <summary>Ön ayarı ve seviyeyi kaydeder; motorun okuduğu Params değerini de yazar.</summary>
