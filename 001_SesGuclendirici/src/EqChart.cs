@@ -46,14 +46,14 @@ namespace SesGuclendirici
                     // Only the 0 dB line is solid; the other levels are dotted.
                     g.DrawLine(db == 0 ? zero : grid, r.X, y, r.Right, y);
                     // Positive levels get an explicit "+"; negative ones already carry their sign.
-                    Theme.Text2(g, (db > 0 ? "+" : "") + db, Theme.Small, new Rectangle(0, (int)y - 8, 34, 16), Theme.Sub, TextFormatFlags.Right);
+                    Theme.DrawText(g, (db > 0 ? "+" : "") + db, Theme.Small, new Rectangle(0, (int)y - 8, 34, 16), Theme.Sub, TextFormatFlags.Right);
                 }
                 foreach (double hz in new[] { 100.0, 250, 500, 1000, 2000, 4000, 8000, 16000 })
                 {
                     float x = FX(hz, r);
                     g.DrawLine(grid, x, r.Y, x, r.Bottom);
                     // Labels of 1000 Hz and above are written in kHz, for example "2k" and "16k".
-                    Theme.Text2(g, hz >= 1000 ? (hz / 1000) + "k" : hz.ToString(), Theme.Small, new Rectangle((int)x - 20, (int)r.Bottom + 6, 40, 16), Theme.Sub, TextFormatFlags.HorizontalCenter);
+                    Theme.DrawText(g, hz >= 1000 ? (hz / 1000) + "k" : hz.ToString(), Theme.Small, new Rectangle((int)x - 20, (int)r.Bottom + 6, 40, 16), Theme.Sub, TextFormatFlags.HorizontalCenter);
                 }
             }
 
@@ -102,11 +102,11 @@ namespace SesGuclendirici
             if (Result != null)
             {
                 using (var b = new SolidBrush(Theme.Warn)) g.FillEllipse(b, lx, (int)r.Y + 6, 8, 8);
-                Theme.Text2(g, Localizer.T("chart.resp"), Theme.Small, new Rectangle(lx + 12, (int)r.Y + 1, 230, 18), Theme.Sub, TextFormatFlags.Default);
+                Theme.DrawText(g, Localizer.T("chart.resp"), Theme.Small, new Rectangle(lx + 12, (int)r.Y + 1, 230, 18), Theme.Sub, TextFormatFlags.Default);
                 lx += 12 + Theme.Measure(Localizer.T("chart.resp"), Theme.Small).Width + 22;
             }
             using (var b = new SolidBrush(Theme.Accent2)) g.FillRectangle(b, lx, (int)r.Y + 6, 8, 8);
-            Theme.Text2(g, Localizer.T("chart.corr"), Theme.Small, new Rectangle(lx + 12, (int)r.Y + 1, 230, 18), Theme.Sub, TextFormatFlags.Default);
+            Theme.DrawText(g, Localizer.T("chart.corr"), Theme.Small, new Rectangle(lx + 12, (int)r.Y + 1, 230, 18), Theme.Sub, TextFormatFlags.Default);
         }
     }
 }

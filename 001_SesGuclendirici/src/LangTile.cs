@@ -22,7 +22,7 @@ namespace SesGuclendirici
             Theme.Fill(g, rc, 9f, c);
             if (sel) Theme.Stroke(g, rc, 9f, Theme.Accent, 1.5f);
             // Text width W-48 leaves room for the check glyph drawn at W-28.
-            Theme.Text2(g, Text, sel ? Theme.Bold : Theme.Body, new Rectangle(14, 0, W - 48, H),
+            Theme.DrawText(g, Text, sel ? Theme.Bold : Theme.Body, new Rectangle(14, 0, W - 48, H),
                        sel ? Theme.Text : Theme.Sub, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
             if (sel)
                 Theme.Glyph(g, Theme.G.Check, new RectangleF(W - 28, H / 2f - 7, 14, 14), Theme.Accent, 2f);

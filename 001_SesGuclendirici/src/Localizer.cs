@@ -129,9 +129,9 @@ namespace SesGuclendirici
             Pack p;
             // The display name stays the code until an @name line sets it.
             if (!packs.TryGetValue(code, out p)) { p = new Pack { Code = code, Name = code, S = new Dictionary<string, string>() }; packs[code] = p; }
-            foreach (string line0 in text.Split('\n'))
+            foreach (string raw in text.Split('\n'))
             {
-                string line = line0.TrimEnd('\r');
+                string line = raw.TrimEnd('\r');
                 // Blank lines, # comments and lines with no key before "=" are skipped. Values may
                 // contain "=", and later duplicate keys overwrite earlier ones.
                 if (line.Length == 0 || line.TrimStart().StartsWith("#")) continue;

@@ -32,7 +32,7 @@ namespace SesGuclendirici
 
             // Text starts after the 18 px glyph at x 18, with a 4 px right margin.
             var f = new Rectangle(46, 0, W - 50, H);
-            Theme.Text2(g, Text, sel ? Theme.Bold : Theme.Body, f, sel ? Theme.Text : Theme.Sub, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
+            Theme.DrawText(g, Text, sel ? Theme.Bold : Theme.Body, f, sel ? Theme.Text : Theme.Sub, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
         }
     }
 }

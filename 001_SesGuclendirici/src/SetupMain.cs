@@ -22,9 +22,9 @@ namespace SesGuclendirici
             {
                 // Silent mode reports an unsupported Windows only through exit code 5, without UI.
                 if (!Installer.WindowsOk()) { return 5; }
-                string log2;
+                string log;
                 bool auto = Installer.WasInstalled() ? Prefs.AutoStart : true; // yükseltmede mevcut açılış tercihi korunur
-                return Installer.Run(Localizer.Code, auto, out log2);
+                return Installer.Run(Localizer.Code, auto, out log);
             }
 
             Theme.InitDpi();

@@ -34,7 +34,7 @@ namespace SesGuclendirici {
             Theme.Scale(g);
             Theme.Fill(g, new RectangleF(0, 0, W - 1, H - 1), 14, Theme.Card);
             if (!string.IsNullOrEmpty(Title))
-                Theme.Text2(g, Title, Theme.H2, new Rectangle(18, 12, W - 36, 24), Theme.Text, TextFormatFlags.Default);
+                Theme.DrawText(g, Title, Theme.H2, new Rectangle(18, 12, W - 36, 24), Theme.Text, TextFormatFlags.Default);
         }
     }
 
@@ -53,7 +53,7 @@ namespace SesGuclendirici {
         protected override void OnTextChanged(EventArgs e) { Invalidate(); base.OnTextChanged(e); }
         protected override void OnPaint(PaintEventArgs e) {
             var g = Prep(e);
-            Theme.Text2(g, Text, Font, LR, Color, Flags);
+            Theme.DrawText(g, Text, Font, LR, Color, Flags);
         }
     }
 
@@ -77,7 +77,7 @@ namespace SesGuclendirici {
             Theme.Fill(g, r, 9, c);
             Color fg = Primary ? Color.White : (Danger ? Theme.Bad : Theme.Text);
             if (!Enabled) fg = Theme.Sub;
-            Theme.Text2(g, Text, Font, LR, fg, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            Theme.DrawText(g, Text, Font, LR, fg, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         }
     }
 
@@ -119,7 +119,7 @@ namespace SesGuclendirici {
     // ---- Mod kutucuğu ----
 
     internal class Tile : SkinControl {
-        public string Title2, Sub;
+        public string Title, Sub;
         public Theme.G Glyph;
         bool sel;
         public bool Selected { get { return sel; } set { sel = value; Invalidate(); } }
@@ -132,8 +132,8 @@ namespace SesGuclendirici {
             else Theme.Stroke(g, r, 12, Theme.Line, 1);
             Theme.Glyph(g, Glyph, new RectangleF(14, 14, 26, 26), sel ? Theme.Accent : Theme.Sub, 2.2f);
             if (sel) Theme.Glyph(g, Theme.G.Check, new RectangleF(W - 30, 12, 16, 16), Theme.Accent, 2.4f);
-            Theme.Text2(g, Title2, Theme.Bold, new Rectangle(14, 46, W - 22, 20), Theme.Text, TextFormatFlags.Default);
-            Theme.Text2(g, Sub, Theme.Small, new Rectangle(14, 66, W - 22, H - 70), Theme.Sub, TextFormatFlags.WordBreak);
+            Theme.DrawText(g, Title, Theme.Bold, new Rectangle(14, 46, W - 22, 20), Theme.Text, TextFormatFlags.Default);
+            Theme.DrawText(g, Sub, Theme.Small, new Rectangle(14, 66, W - 22, H - 70), Theme.Sub, TextFormatFlags.WordBreak);
         }
     }
 
@@ -182,11 +182,11 @@ namespace SesGuclendirici {
                     float total = gs + gap + sz.Width;
                     float sx = sr.X + (sr.Width - total) / 2;
                     Theme.Glyph(g, Glyphs[i], new RectangleF(sx, sr.Y + (sr.Height - gs) / 2, gs, gs), fg, 1.8f);
-                    Theme.Text2(g, Items[i], Theme.Bold,
+                    Theme.DrawText(g, Items[i], Theme.Bold,
                         new Rectangle((int)(sx + gs + gap), (int)sr.Y, sz.Width + 8, (int)sr.Height), fg,
                         TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
                 } else
-                    Theme.Text2(g, Items[i], Theme.Bold, Rectangle.Round(sr), fg,
+                    Theme.DrawText(g, Items[i], Theme.Bold, Rectangle.Round(sr), fg,
                         TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             }
         }
@@ -225,10 +225,10 @@ namespace SesGuclendirici {
 
         protected override void OnPaint(PaintEventArgs e) {
             var g = Prep(e);
-            Theme.Text2(g, Label, Theme.Body, new Rectangle(8, 2, W - 90, 22), Theme.Text, TextFormatFlags.Default);
-            Theme.Text2(g, Format(val), Theme.Bold, new Rectangle(W - 98, 2, 90, 22), Theme.Accent, TextFormatFlags.Right);
+            Theme.DrawText(g, Label, Theme.Body, new Rectangle(8, 2, W - 90, 22), Theme.Text, TextFormatFlags.Default);
+            Theme.DrawText(g, Format(val), Theme.Bold, new Rectangle(W - 98, 2, 90, 22), Theme.Accent, TextFormatFlags.Right);
             if (!string.IsNullOrEmpty(Hint))
-                Theme.Text2(g, Hint, Theme.Small, new Rectangle(8, 21, W - 16, 18), Theme.Sub, TextFormatFlags.Default);
+                Theme.DrawText(g, Hint, Theme.Small, new Rectangle(8, 21, W - 16, 18), Theme.Sub, TextFormatFlags.Default);
             var t = Track;
             var tr = new RectangleF(t.X, t.Y, t.Width, t.Height);
             Theme.Fill(g, tr, 3, Theme.Line);
@@ -275,10 +275,10 @@ namespace SesGuclendirici {
             float kx = chk ? sw.Right - 23 : sw.X + 3;
             using (var b = new SolidBrush(Color.White)) g.FillEllipse(b, kx, sw.Y + 3, 20, 20);
             bool hasHint = !string.IsNullOrEmpty(Hint);
-            Theme.Text2(g, Label, Theme.Body, new Rectangle(4, hasHint ? 2 : 0, W - 64, hasHint ? 22 : H), Theme.Text,
+            Theme.DrawText(g, Label, Theme.Body, new Rectangle(4, hasHint ? 2 : 0, W - 64, hasHint ? 22 : H), Theme.Text,
                 hasHint ? TextFormatFlags.Default : TextFormatFlags.VerticalCenter);
             if (hasHint)
-                Theme.Text2(g, Hint, Theme.Small, new Rectangle(4, 22, W - 64, H - 22), Theme.Sub, TextFormatFlags.WordBreak);
+                Theme.DrawText(g, Hint, Theme.Small, new Rectangle(4, 22, W - 64, H - 22), Theme.Sub, TextFormatFlags.WordBreak);
         }
     }
 
@@ -381,7 +381,7 @@ namespace SesGuclendirici {
                 txt = Prefs.ComboText(combo);
                 if (combo == 0) fg = Theme.Sub;
             }
-            Theme.Text2(g, txt, Theme.Bold, LR, fg, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            Theme.DrawText(g, txt, Theme.Bold, LR, fg, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         }
         static string PrefixMods(int m) {
             var l = new List<string>();
@@ -397,7 +397,7 @@ namespace SesGuclendirici {
 
     internal class SpectrumView : SkinControl {
         public SpectrumAnalyzer Analyzer;
-        public bool Enabled2 = true;
+        public bool PowerOn = true;
 
         public SpectrumView() {
             Cursor = Cursors.Default;
@@ -411,42 +411,42 @@ namespace SesGuclendirici {
             float barsW = W - grW - 18;
             // Example: W = 400 leaves barsW 368, and bars about 9.3 wide after 27 gaps of 4.
             float bw = (barsW - gap * (n - 1)) / n;
-            float H2 = H - 22;        // alt eksen etiketleri
+            float barsH = H - 22;        // alt eksen etiketleri
             // Barlar
-            using (var br = new LinearGradientBrush(new RectangleF(0, 0, 10, H2 + 1), Theme.Cyan, Theme.Accent2, 90)) {
+            using (var br = new LinearGradientBrush(new RectangleF(0, 0, 10, barsH + 1), Theme.Cyan, Theme.Accent2, 90)) {
                 // One brush spans the full bar area, so a bar's colours depend on its height
                 // rather than being stretched per bar.
                 for (int i = 0; i < n; i++) {
                     // Levels is read at indices 0 to 27, so the analyzer must supply at least 28
-                    // values. Each is a fraction of H2, floored at 0.015 so silent bands still
+                    // values. Each is a fraction of barsH, floored at 0.015 so silent bands still
                     // show a stub.
                     float level = Math.Max(0.015f, Analyzer.Levels[i]);
-                    float h = level * H2;
-                    RectangleF r = new RectangleF(i * (bw + gap), H2 - h, bw, h);
+                    float h = level * barsH;
+                    RectangleF r = new RectangleF(i * (bw + gap), barsH - h, bw, h);
                     using (var p = Theme.Round(r, Math.Min(3, bw / 2)))
-                        g.FillPath(Enabled2 ? br : Brushes.DimGray, p);
+                        g.FillPath(PowerOn ? br : Brushes.DimGray, p);
                 }
             }
             // Çıkış vumetresi
-            RectangleF vr = new RectangleF(W - grW, 0, grW, H2);
+            RectangleF vr = new RectangleF(W - grW, 0, grW, barsH);
             Theme.Fill(g, vr, 4, Theme.Bg);
             // Peak is scaled like the bars and drawn only above one unit.
-            float pk = (float)Analyzer.Peak * H2;
+            float pk = (float)Analyzer.Peak * barsH;
             if (pk > 1)
                 using (var b = new LinearGradientBrush(vr, Theme.Bad, Theme.Accent, 90))
                 using (var p = Theme.Round(new RectangleF(vr.X, vr.Bottom - pk, vr.Width, pk), 4))
                     g.FillPath(b, p);
             // Frekans etiketleri
-            string[] fl = { "40", "100", "250", "1k", "4k", "16k" };
-            double[] ff = { 40, 100, 250, 1000, 4000, 16000 };
-            for (int i = 0; i < fl.Length; i++) {
+            string[] labels = { "40", "100", "250", "1k", "4k", "16k" };
+            double[] hz = { 40, 100, 250, 1000, 4000, 16000 };
+            for (int i = 0; i < labels.Length; i++) {
                 // Labels sit on a log scale from 40 Hz at 0 to 16 kHz at barsW, since 16000 / 40 =
                 // 400. Example: 1k gives ln 25 / ln 400 ≈ 0.54 of barsW.
-                float x = (float)(Math.Log(ff[i] / 40.0) / Math.Log(400.0)) * barsW;
+                float x = (float)(Math.Log(hz[i] / 40.0) / Math.Log(400.0)) * barsW;
                 // Each label is a 40-wide box centred on its position. The first is left-aligned
                 // from 0 so it stays inside the control.
-                Theme.Text2(g, fl[i], Theme.Small,
-                    new Rectangle(Math.Max(0, (int)x - 20), (int)H2 + 4, 40, 16), Theme.Sub,
+                Theme.DrawText(g, labels[i], Theme.Small,
+                    new Rectangle(Math.Max(0, (int)x - 20), (int)barsH + 4, 40, 16), Theme.Sub,
                     i == 0 ? TextFormatFlags.Default : TextFormatFlags.HorizontalCenter);
             }
         }

@@ -104,7 +104,7 @@ namespace SesGuclendirici
             if (Theme.F != 1f) Scale(new SizeF(Theme.F, Theme.F));
 
             // An interval of 33 ms gives about 30 redraws per second while the analyser exists.
-            specTimer.Tick += (s, e) => { if (analyzer != null) { analyzer.Update(); spec.Enabled2 = Store.Enabled; spec.Invalidate(); } };
+            specTimer.Tick += (s, e) => { if (analyzer != null) { analyzer.Update(); spec.PowerOn = Store.Enabled; spec.Invalidate(); } };
             // The timer stops itself on each tick, so it acts as a one-shot delay that MkSlider
             // re-arms.
             tuneTimer.Tick += (s, e) => { tuneTimer.Stop(); if (tuneDirty) { tuneDirty = false; SaveTune(); } };
@@ -266,7 +266,7 @@ namespace SesGuclendirici
                 int idx = i;
                 // Four tiles per row, 166 px apart and 100 px per row. For example, i = 5 lands in
                 // column 1, row 1, at x 184, y 146.
-                tiles[i] = new Tile { Title2 = names[i], Sub = shorts[i], Glyph = Theme.PresetGlyph(i), BackColor = Theme.Card, Bounds = new Rectangle(18 + (i % 4) * 166, 46 + (i / 4) * 100, 156, 90) };
+                tiles[i] = new Tile { Title = names[i], Sub = shorts[i], Glyph = Theme.PresetGlyph(i), BackColor = Theme.Card, Bounds = new Rectangle(18 + (i % 4) * 166, 46 + (i / 4) * 100, 156, 90) };
                 // Choosing a tile keeps the profile's current level and changes only the preset.
                 tiles[i].Click += (s, e) => { Store.Apply(editProfile, idx, Store.GetLevel(editProfile)); app.Notify(); RefreshAll(); };
                 presets.Controls.Add(tiles[i]);

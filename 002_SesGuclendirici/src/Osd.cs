@@ -68,14 +68,14 @@ namespace SesGuclendirici {
                 Theme.Fill(g, new RectangleF(16, 16, 44, 44), 12, Theme.Mix(Theme.Card, Theme.Accent, .22f));
                 Theme.Glyph(g, glyph, new RectangleF(26, 26, 24, 24), Theme.Cyan, 2.2f);
             }
-            Theme.Text2(g, title, Theme.H2, new Rectangle(74, 14, W - 90, 26), Theme.Text, TextFormatFlags.EndEllipsis);
+            Theme.DrawText(g, title, Theme.H2, new Rectangle(74, 14, W - 90, 26), Theme.Text, TextFormatFlags.EndEllipsis);
             if (level >= 0) {
                 // Segments up to and including level are lit, so level 0 lights one and 3 lights
                 // all four. Their colour runs from Cyan to Accent2.
                 for (int i = 0; i < 4; i++) Theme.Fill(g, new RectangleF(76 + i * 30, 48, 26, 7), 3.5f, i <= level ? Theme.Mix(Theme.Cyan, Theme.Accent2, i / 3f) : Theme.Line);
-                Theme.Text2(g, sub, Theme.Small, new Rectangle(202, 40, W - 210, 22), Theme.Sub, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
+                Theme.DrawText(g, sub, Theme.Small, new Rectangle(202, 40, W - 210, 22), Theme.Sub, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
             } else {
-                Theme.Text2(g, sub, Theme.Small, new Rectangle(74, 42, W - 90, 20), Theme.Sub, TextFormatFlags.EndEllipsis);
+                Theme.DrawText(g, sub, Theme.Small, new Rectangle(74, 42, W - 90, 20), Theme.Sub, TextFormatFlags.EndEllipsis);
             }
         }
     }

@@ -20,23 +20,23 @@ namespace SesGuclendirici
 
         public static MeasureResult Run(Action<string> progress)
         {
-            var m2 = Devices.Default(EDataFlow.Render);
+            var device = Devices.Default(EDataFlow.Render);
             try
             {
-                int ff = Devices.FormFactor(m2);
-                string en = Devices.Name(m2);
+                int formFactor = Devices.FormFactor(device);
+                string name = Devices.Name(device);
                 // headphones give no room response
-                if (ff == 3 || ff == 5)
-                    throw new Exception(L.F("err.headphones", en));
+                if (formFactor == 3 || formFactor == 5)
+                    throw new Exception(L.F("err.headphones", name));
             }
-            finally { System.Runtime.InteropServices.Marshal.ReleaseComObject(m2); }
+            finally { Marshal.ReleaseComObject(device); }
             int total = 336000;   // 7 s, 48 kHz
             var noise = new float[total];
-            var rr = new Random(12345);
-            double l1 = 0, l2 = 0, l3 = 0, l4 = 0, l5 = 0, l6 = 0, bprev = 0, s2 = 0;
+            var rng = new Random(12345);
+            double l1 = 0, l2 = 0, l3 = 0, l4 = 0, l5 = 0, l6 = 0, bprev = 0, sumSq = 0;
             for (int i = 0; i < total; i++)
             {
-                double white = rr.NextDouble() * 2 - 1;
+                double white = rng.NextDouble() * 2 - 1;
                 l1 = 0.99886 * l1 + white * 0.0555179;
                 l2 = 0.99332 * l2 + white * 0.0750759;
                 l3 = 0.96900 * l3 + white * 0.1538520;
@@ -46,11 +46,11 @@ namespace SesGuclendirici
                 double p = l1 + l2 + l3 + l4 + l5 + l6 + bprev + white * 0.5362;
                 bprev = white * 0.115926;
                 noise[i] = (float)p;
-                s2 += p * p;
+                sumSq += p * p;
             }
             // Fixed seed makes the stimulus identical on every run, so repeated measurements are
             // comparable.
-            double stim = Math.Pow(10.0, -0.8) / Math.Sqrt(s2 / total);   // -16 dBFS RMS
+            double stim = Math.Pow(10.0, -0.8) / Math.Sqrt(sumSq / total);   // -16 dBFS RMS
             int gap = 14400;
             for (int i = 0; i < total; i++)
                 noise[i] = (float)(noise[i] * stim * Math.Min(1.0, Math.Min(i, total - 1 - i) / (double)gap));

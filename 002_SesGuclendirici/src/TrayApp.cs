@@ -61,7 +61,7 @@ namespace SesGuclendirici {
             get {
                 try {
                     var d = Devices.Default(EDataFlow.Render);
-                    try { int ff = Devices.FormFactor(d); return ff == 3 || ff == 5 ? 1 : 0; }
+                    try { int formFactor = Devices.FormFactor(d); return formFactor == 3 || formFactor == 5 ? 1 : 0; }
                     finally { Marshal.ReleaseComObject(d); }
                 } catch { return 0; }
             }
