@@ -18,11 +18,11 @@ namespace SesGuclendirici
         }
 
         /// <summary>
-        /// Log frequency axis: 100 Hz sits at the left edge and 16 kHz at the right, since 1600/10
-        /// = 160 = 16000/100. For example, 1000 Hz lands at log 10 / log 160 ≈ 0.45 of the width.
+        /// Log frequency axis: 100 Hz sits at the left edge and 16 kHz at the right, since
+        /// 16000/100 = 160. For example, 1000 Hz lands at log 10 / log 160 ≈ 0.45 of the width.
         /// </summary>
         float FX(double hz, RectangleF r)
-        { return r.X + (float)(Math.Log(hz / 100) / Math.Log(1600.0 / 10.0)) * r.Width; }
+        { return r.X + (float)(Math.Log(hz / 100) / Math.Log(16000.0 / 100)) * r.Width; }
 
         /// <summary>
         /// ±12 dB fills the plot height, with 0 dB at mid-height. For example, +6 dB is a quarter

@@ -28,7 +28,7 @@ namespace SesGuclendirici
             try
             {
                 using (var k = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
-                    return k != null && k.GetValue("CurrentMajorVersionNumber") is int && !((int)k.GetValue("CurrentMajorVersionNumber") < 10);
+                    return k != null && k.GetValue("CurrentMajorVersionNumber") is int major && major >= 10;
             }
             catch { return true; }
         }
@@ -51,7 +51,7 @@ namespace SesGuclendirici
             // PROCESSOR_ARCHITEW6432 gives the native architecture when a 32-bit process runs on
             // 64-bit Windows. Anything other than ARM64 or X86, including an empty value, is
             // treated as x64.
-            string a = ((Environment.GetEnvironmentVariable("PROCESSOR_ARCHITEW6432") ?? Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE")) ?? "").ToUpperInvariant();
+            string a = (Environment.GetEnvironmentVariable("PROCESSOR_ARCHITEW6432") ?? Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE") ?? "").ToUpperInvariant();
             return a == "ARM64" ? "arm64" : (a == "X86" ? "x86" : "x64");
         }
 
@@ -77,7 +77,7 @@ namespace SesGuclendirici
         {
             // The running app is first asked to quit through the named event and given 1.2 s.
             // Survivors are then killed, waiting up to 4 s each. All failures are ignored.
-            try { using (var ev = EventWaitHandle.OpenExisting(@"Local\SesGuclendirici_v2_Cik")) ev.Set(); System.Threading.Thread.Sleep(1200); }
+            try { using (var ev = EventWaitHandle.OpenExisting(@"Local\SesGuclendirici_v2_Cik")) ev.Set(); Thread.Sleep(1200); }
             catch { }
             foreach (string n in new string[] { "Talrotix", "SesGuclendirici" })
                 foreach (Process p in Process.GetProcessesByName(n))

@@ -167,7 +167,7 @@ namespace SesGuclendirici {
             // The track takes the page background on a card and the card colour elsewhere, so it
             // contrasts with its parent.
             Theme.Fill(g, r, r.Height / 2, Parent != null && Parent.BackColor == Theme.Card ? Theme.Bg : Theme.Card);
-            float segw = (float)r.Width / Math.Max(1, Items.Length);
+            float segw = r.Width / Math.Max(1, Items.Length);
             for (int i = 0; i < Items.Length; i++) {
                 RectangleF sr = new RectangleF(r.X + i * segw + 3, r.Y + 3, segw - 6, r.Height - 6);
                 if (i == sel) Theme.Fill(g, sr, sr.Height / 2, Theme.Accent);
@@ -229,8 +229,7 @@ namespace SesGuclendirici {
             Theme.DrawText(g, Format(val), Theme.Bold, new Rectangle(W - 98, 2, 90, 22), Theme.Accent, TextFormatFlags.Right);
             if (!string.IsNullOrEmpty(Hint))
                 Theme.DrawText(g, Hint, Theme.Small, new Rectangle(8, 21, W - 16, 18), Theme.Sub, TextFormatFlags.Default);
-            var t = Track;
-            var tr = new RectangleF(t.X, t.Y, t.Width, t.Height);
+            var tr = Track;
             Theme.Fill(g, tr, 3, Theme.Line);
             float frac = (float)((val - Min) / (Max - Min));
             // When the range spans zero, the fill grows from the zero point in either direction.
@@ -240,7 +239,7 @@ namespace SesGuclendirici {
             float x0 = tr.X + tr.Width * Math.Min(zero, frac);
             float x1 = tr.X + tr.Width * Math.Max(zero, frac);
             if (x1 - x0 > 0.5f)
-                using (var b = new LinearGradientBrush(new RectangleF(tr.X, tr.Y, tr.Width, tr.Height), Theme.Accent, Theme.Accent2, 0f))
+                using (var b = new LinearGradientBrush(tr, Theme.Accent, Theme.Accent2, 0f))
                 using (var p = Theme.Round(new RectangleF(x0, tr.Y, x1 - x0, tr.Height), 3))
                     g.FillPath(b, p);
             // tr.Y + 3 is the vertical centre of the 6-high track.
@@ -337,8 +336,8 @@ namespace SesGuclendirici {
             // Escape and Back/Delete act as commands only with no modifier held; with one they
             // fall through and are assigned like any other key. Escape keeps the old combo and
             // raises nothing.
-            if (k == Keys.Escape && (int)e.Modifiers == 0) { capturing = false; Invalidate(); return; }
-            if ((k == Keys.Back || k == Keys.Delete) && (int)e.Modifiers == 0) { Set(0); return; }
+            if (k == Keys.Escape && e.Modifiers == Keys.None) { capturing = false; Invalidate(); return; }
+            if ((k == Keys.Back || k == Keys.Delete) && e.Modifiers == Keys.None) { Set(0); return; }
             int m = Mods(e.KeyData);
             if (k == Keys.ControlKey || k == Keys.Menu || k == Keys.ShiftKey || k == Keys.LWin || k == Keys.RWin) {
                 // Yalnız değiştirici tuş: canlı kombo göster, atama bekle

@@ -76,7 +76,7 @@ namespace SesGuclendirici
                 nav[i].Click += (s, e) => ShowPage(idx);
                 side.Controls.Add(nav[i]);
             }
-            Ui.Label(side, L.F("side.version", new object[] { "2.1.0" }), Theme.Small, Theme.Sub, 20, 596, 170, 18);
+            Ui.Label(side, L.F("side.version", "2.1.0"), Theme.Small, Theme.Sub, 20, 596, 170, 18);
             Ui.Label(side, "© 2026 Talrotix", Theme.Small, Theme.Sub, 20, 614, 176, 18).Flags = TextFormatFlags.EndEllipsis;
 
             content = new Panel { Bounds = new Rectangle(200, 0, 740, 640), BackColor = Theme.Bg };
@@ -234,7 +234,7 @@ namespace SesGuclendirici
             // gives "44.1".
             string sub;
             if (!Health.Installed) sub = L.T("hdr.notinstalled");
-            else if (st.Active) sub = L.F("hdr.active", new object[] { K.ProfileNames[st.Profile], (st.Rate / 1000.0).ToString("0.#"), st.Channels }) + "\n" + Presets.Names[Store.GetPreset(st.Profile)] + " / " + Presets.Levels[Store.GetLevel(st.Profile)];
+            else if (st.Active) sub = L.F("hdr.active", K.ProfileNames[st.Profile], (st.Rate / 1000.0).ToString("0.#"), st.Channels) + "\n" + Presets.Names[Store.GetPreset(st.Profile)] + " / " + Presets.Levels[Store.GetLevel(st.Profile)];
             else sub = L.T("hdr.idle");
             hSub.Text = sub;
             hSub.Color = st.Active && on ? Theme.Cyan : Theme.Sub;
@@ -329,7 +329,7 @@ namespace SesGuclendirici
             sDialog = MkSlider(card, 1, 3, "dialog", -6, 8, 0.5, Db);
             sAir = MkSlider(card, 1, 4, "air", -6, 6, 0.5, Db);
 
-            var reset = Ui.Button(card, L.F("tune.reset", new object[] { Presets.Names[0] }), false, 356, 416, 200, 36);
+            var reset = Ui.Button(card, L.F("tune.reset", Presets.Names[0]), false, 356, 416, 200, 36);
             // The dirty flag is cleared before applying preset 0, so a pending debounced save
             // cannot overwrite the reset.
             reset.Click += (s, e) => { tuneDirty = false; Store.Apply(editProfile, 0, Store.GetLevel(editProfile)); LoadTune(); app.Notify(); RefreshAll(); };
@@ -343,7 +343,7 @@ namespace SesGuclendirici
             sGain.Value = p.Gain; sThresh.Value = p.Thresh; sRatio.Value = p.Ratio; sLev.Value = p.Leveler;
             sWidth.Value = p.Width; sShelf.Value = p.LowShelf; sBass.Value = p.BassAmt; sBassHz.Value = p.BassFreq;
             sHpf.Value = p.Hpf; sDialog.Value = p.Dialog; sAir.Value = p.Air;
-            tuneHint.Text = L.F("tune.hint", new object[] { K.ProfileNames[editProfile], Presets.Names[6] });
+            tuneHint.Text = L.F("tune.hint", K.ProfileNames[editProfile], Presets.Names[6]);
             loading = false;
         }
 
@@ -500,7 +500,7 @@ namespace SesGuclendirici
                     if (i != idx && Prefs.GetHotkey((HotkeyAction)i) == want)
                     {
                         Prefs.SetHotkey((HotkeyAction)i, 0);
-                        moved = L.F("keys.moved", new object[] { Prefs.ActionNames[i] });
+                        moved = L.F("keys.moved", Prefs.ActionNames[i]);
                     }
             Prefs.SetHotkey((HotkeyAction)idx, want);
             app.RegisterHotkeys();
@@ -548,7 +548,7 @@ namespace SesGuclendirici
             rm.Click += (s, e) => app.Uninstall();
 
             var ab = Ui.Card(p, L.T("set.about"), 24, 368, 692, 164);
-            Ui.Label(ab, "Talrotix 2.1.0  ·  © 2026 Talrotix. " + L.T("rights") + "\n" + L.T("set.about.text") + "\n" + L.F("set.log", new object[] { System.IO.Path.Combine(K.LogDir, "apo.log") }), Theme.Small, Theme.Sub, 18, 42, 656, 116);
+            Ui.Label(ab, "Talrotix 2.1.0  ·  © 2026 Talrotix. " + L.T("rights") + "\n" + L.T("set.about.text") + "\n" + L.F("set.log", System.IO.Path.Combine(K.LogDir, "apo.log")), Theme.Small, Theme.Sub, 18, 42, 656, 116);
         }
 
         void LanguageMenu()
