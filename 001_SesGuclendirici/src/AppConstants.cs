@@ -6,6 +6,9 @@ namespace SesGuclendirici
     /// <summary>İki programın ortak sabitleri.</summary>
     static class AppConstants
     {
+        /// <summary>Ürün sürümü (kayıt, kurulum günlüğü, lisans metni, pencereler).</summary>
+        public const string Version = "2.1.0";
+
         /// <summary>Oda düzeltmesinin 10 bandı; her biri SpeakerMeasure.Bands içinde olmalı.</summary>
         public static readonly double[] RoomHz = { 200, 315, 500, 800, 1250, 2000, 3150, 5000, 8000, 12500 };
 

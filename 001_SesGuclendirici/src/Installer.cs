@@ -112,7 +112,7 @@ namespace SesGuclendirici
                 // Waits with no timeout for the app's install mode to finish.
                 using (var pr = Process.Start(psi)) { pr.WaitForExit(); rc = pr.ExitCode; }
                 log = File.Exists(installLog) ? File.ReadAllText(installLog) : "";
-                try { File.WriteAllText(Path.Combine(Path.GetTempPath(), "Talrotix_setup.log"), DateTime.Now + "  2.1.0  rc=" + rc + "\r\n" + log); } catch { }
+                try { File.WriteAllText(Path.Combine(Path.GetTempPath(), "Talrotix_setup.log"), DateTime.Now + "  " + AppConstants.Version + "  rc=" + rc + "\r\n" + log); } catch { }
                 // The app's non-zero exit code is passed through, and preferences are saved only
                 // after success.
                 if (rc != 0) return rc;
@@ -147,7 +147,7 @@ namespace SesGuclendirici
             // A missing resource makes the StreamReader constructor throw.
             using (Stream s = asm.GetManifestResourceStream("eula." + want + ".txt"))
             using (var rd = new StreamReader(s, Encoding.UTF8))
-                return rd.ReadToEnd().Replace("{app}", "Talrotix").Replace("{ver}", "2.1.0")
+                return rd.ReadToEnd().Replace("{app}", "Talrotix").Replace("{ver}", AppConstants.Version)
                                      .Replace("{copy}", "© 2026 Talrotix. All rights reserved.").Replace("\r\n", "\n").Replace("\n", "\r\n");
         }
     }

@@ -216,7 +216,7 @@ namespace SesGuclendirici
             // Başlık: logo, marka, kurulum yazısı; altta ayırıcı çizgiler
             Theme.Logo(g, new RectangleF(32, 24, 40, 40), true);
             Theme.BrandText(g, "Talrotix".ToUpperInvariant(), 84, 22, 22);
-            Theme.DrawText(g, Localizer.F("setup.sub", "2.1.0"), Theme.Small, new Rectangle(85, 48, 500, 18), Theme.Sub, TextFormatFlags.EndEllipsis);
+            Theme.DrawText(g, Localizer.F("setup.sub", AppConstants.Version), Theme.Small, new Rectangle(85, 48, 500, 18), Theme.Sub, TextFormatFlags.EndEllipsis);
             Theme.Fill(g, new RectangleF(0, 87, 640, 1), 0, Theme.Line);
             Theme.Fill(g, new RectangleF(0, 408, 640, 1), 0, Theme.Line);
         }

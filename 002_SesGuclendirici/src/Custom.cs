@@ -320,7 +320,7 @@ namespace SesGuclendirici {
             if ((k & Keys.Shift) != 0) m |= Prefs.MOD_SHIFT;
             // Win is not part of KeyData, so its state is read from the keyboard. The high bit of
             // GetKeyState is set while the key is down.
-            if ((GetKeyState(0x5B) & 0x8000) != 0 || (GetKeyState(0x5C) & 0x8000) != 0) m |= Prefs.MOD_WIN;
+            if ((GetKeyState((int)Keys.LWin) & 0x8000) != 0 || (GetKeyState((int)Keys.RWin) & 0x8000) != 0) m |= Prefs.MOD_WIN;
             return m;
         }
 
@@ -344,7 +344,7 @@ namespace SesGuclendirici {
                 liveMods = m; Invalidate(); return;
             }
             // F-tuşu onaydan muaf (Ctrl ile karışmaz); harfler için değiştirici şart
-            bool fn = (int)k >= 0x70 && (int)k <= 0x87;
+            bool fn = k >= Keys.F1 && k <= Keys.F24;
             // F1 to F24 may stand alone. Any other key needs Ctrl, Alt or Win, and Shift alone is
             // not enough. A liveMods of -1 makes the box show the need-modifier hint.
             if ((m & (Prefs.MOD_CTRL | Prefs.MOD_ALT | Prefs.MOD_WIN)) == 0 && !fn) { liveMods = -1; Invalidate(); return; }

@@ -8,7 +8,6 @@ using K = SesGuclendirici.AppConstants;
 namespace SesGuclendirici {
     /// <summary>--install kipi (kurulum programı çağırır), onarım ve kaldırma.</summary>
     internal static class Install {
-        const string Version = "2.1.0";
         static string Dir => Path.GetDirectoryName(K.ExePath);
         /// <summary>Onarımın kaynağı: kurulan dosyaların bir kopyası.</summary>
         static string Cache => Path.Combine(K.LogDir, "setup");
@@ -42,10 +41,10 @@ namespace SesGuclendirici {
                 using (var a = Registry.LocalMachine.CreateSubKey(Health.ApoKey)) a.SetValue("FriendlyName", "Talrotix");
                 step("engine registered: " + Health.EngineClsid);
                 using (var k = Registry.LocalMachine.CreateSubKey(Health.Root)) {
-                    k.SetValue("Version", Version);
+                    k.SetValue("Version", K.Version);
                     if (!string.IsNullOrEmpty(lang)) k.SetValue("Language", lang);
                 }
-                step("version " + Version + ", language " + lang);
+                step("version " + K.Version + ", language " + lang);
                 Prefs.AutoStart = Arg(args, "--autostart") == "1";
                 step("autostart " + Prefs.AutoStart);
                 Ui.WriteIco(Path.Combine(Dir, "Talrotix.ico"));

@@ -76,7 +76,7 @@ namespace SesGuclendirici
                 nav[i].Click += (s, e) => ShowPage(idx);
                 side.Controls.Add(nav[i]);
             }
-            Ui.Label(side, L.F("side.version", "2.1.0"), Theme.Small, Theme.Sub, 20, 596, 170, 18);
+            Ui.Label(side, L.F("side.version", K.Version), Theme.Small, Theme.Sub, 20, 596, 170, 18);
             Ui.Label(side, "© 2026 Talrotix", Theme.Small, Theme.Sub, 20, 614, 176, 18).Flags = TextFormatFlags.EndEllipsis;
 
             content = new Panel { Bounds = new Rectangle(200, 0, 740, 640), BackColor = Theme.Bg };
@@ -548,7 +548,7 @@ namespace SesGuclendirici
             rm.Click += (s, e) => app.Uninstall();
 
             var ab = Ui.Card(p, L.T("set.about"), 24, 368, 692, 164);
-            Ui.Label(ab, "Talrotix 2.1.0  ·  © 2026 Talrotix. " + L.T("rights") + "\n" + L.T("set.about.text") + "\n" + L.F("set.log", System.IO.Path.Combine(K.LogDir, "apo.log")), Theme.Small, Theme.Sub, 18, 42, 656, 116);
+            Ui.Label(ab, "Talrotix " + K.Version + "  ·  © 2026 Talrotix. " + L.T("rights") + "\n" + L.T("set.about.text") + "\n" + L.F("set.log", System.IO.Path.Combine(K.LogDir, "apo.log")), Theme.Small, Theme.Sub, 18, 42, 656, 116);
         }
 
         void LanguageMenu()
