@@ -12,7 +12,7 @@ namespace SesGuclendirici.Tests
     {
         readonly string root = Path.Combine(Path.GetTempPath(), "talrotix-setup-" + Guid.NewGuid().ToString("N"));
         readonly string oldPf = Environment.GetEnvironmentVariable("ProgramFiles");
-        static readonly string Setup = Path.GetFullPath(Path.Combine(Here(), "..", "..", "001_SesGuclendirici", "bin", "Debug", "net48", "TalrotixSetup.exe"));
+        static readonly string Setup = Path.GetFullPath(Path.Combine(Here(), "..", "..", "Setup", "bin", "Debug", "net48", "TalrotixSetup.exe"));
         const string WinKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion";
 
         public SetupTests()
